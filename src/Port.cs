@@ -66,7 +66,7 @@ namespace SerialNET {
 		/// Clean up any resources being used.
 		/// </summary>
 		protected override void Dispose(bool disposing) {
-			if (!m_disposed) {
+			if (!m_disposed && m_handle != IntPtr.Zero) {
 				Enabled = false;
 			}
 			
@@ -651,6 +651,46 @@ namespace SerialNET {
 				return false;
 			}
 			return true;
+		}
+		
+		/// <summary>
+		/// Writes the line settings and the handshake to the driver. A handshake owns its line and
+		/// watches the matching input (RTS and CTS, DTR and DSR); otherwise DTR and RTS are as their
+		/// setters stored them.
+		/// </summary>
+		private void m_write_dcb () {
+			Win32.DCB dcb = new Win32.DCB ();
+			dcb.DCBlength = System.Runtime.InteropServices.Marshal.SizeOf (dcb);
+			dcb.BaudRate = m_baud_rate;
+			dcb.ByteSize = (byte) m_byte_size;
+			dcb.Parity = (byte) m_parity;
+			dcb.StopBits = (byte) m_stop_bits;
+			dcb.Flags = Win32.DCB_BINARY;
+			if (m_parity != Parity.No) {
+				dcb.Flags |= Win32.DCB_PARITY;
+			}
+			if ((m_handshake & Handshake.RTS) == Handshake.RTS) {
+				dcb.Flags |= Win32.RTS_CONTROL_HANDSHAKE | Win32.DCB_OUTX_CTS_FLOW;
+			}
+			else if (m_rts) {
+				dcb.Flags |= Win32.RTS_CONTROL_ENABLE;
+			}
+			if ((m_handshake & Handshake.DTR) == Handshake.DTR) {
+				dcb.Flags |= Win32.DTR_CONTROL_HANDSHAKE | Win32.DCB_OUTX_DSR_FLOW;
+			}
+			else if (m_dtr) {
+				dcb.Flags |= Win32.DTR_CONTROL_ENABLE;
+			}
+			Win32.SetCommState (m_handle, ref dcb);
+		}
+		
+		/// <summary>
+		/// ReadFile returns at once with what has arrived, as the reader thread polls every TICKS ms.
+		/// </summary>
+		private void m_write_commtimeouts () {
+			Win32.COMMTIMEOUTS timeouts = new Win32.COMMTIMEOUTS ();
+			timeouts.ReadIntervalTimeout = Win32.MAXDWORD;
+			Win32.SetCommTimeouts (m_handle, ref timeouts);
 		}
 		
 		// This function is the main thread function handling all serial communication
