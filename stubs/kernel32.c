@@ -74,13 +74,17 @@ void *CreateFile (const char *name, uint32_t access_mode, int share_mode, void *
 		int creation, int flags, void *template_file) {
 	const char *dir = getenv ("SERIAL_STUB_DIR");
 	char *end;
+	const char *suffix = ":";
 	long n;
 
-	if (strncmp (name, "\\\\.\\", 4) == 0)
+	/* "COMn:" or "\\.\COMn"; as on Windows, COM10 and up only in the second form */
+	if (strncmp (name, "\\\\.\\", 4) == 0) {
 		name += 4;
+		suffix = "";
+	}
 	n = strncmp (name, "COM", 3) == 0 ? strtol (name + 3, &end, 10) : 0;
 	pthread_mutex_lock (&lock);
-	if (n <= 0 || n >= MAX_PORTS || (*end != 0 && strcmp (end, ":") != 0))
+	if (n <= 0 || n >= MAX_PORTS || strcmp (end, suffix) != 0 || (n >= 10 && *suffix))
 		return no_handle (ERROR_FILE_NOT_FOUND);
 	snprintf (ports[n].path, sizeof ports[n].path, "%s/COM%ld", dir ? dir : ".", n);
 	if (!plugged (n))

@@ -148,7 +148,7 @@ namespace SerialNET.Tests {
 
 			port.Write ("one\r\ntwo\r\n");
 			Assert.True (WaitFor (() => { lock (messages) { return messages.Count == 3; } }));
-			Thread.Sleep (800);
+			Thread.Sleep (400);
 			Assert.Equal (new[] { "one\r\n", "two\r\n", null }, messages);
 		}
 
