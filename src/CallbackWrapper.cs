@@ -22,7 +22,7 @@ namespace SerialNET {
 		}
 
 		/// <summary>
-		/// This has the EventHandler signature so that Control.Invoke can run it on the UI thread.
+		/// This has the EventHandler signature so that Control.BeginInvoke can run it on the UI thread.
 		/// DoEvent then raises the event there.
 		/// </summary>
 		internal void ChangeToMainThread(object o, EventArgs ea) {

@@ -44,7 +44,7 @@ namespace SerialNET {
 		private Thread		m_serial_thread = null;
 		private System.Threading.AutoResetEvent m_started_event = new System.Threading.AutoResetEvent(false);
 		private System.Threading.AutoResetEvent m_ended_event = new System.Threading.AutoResetEvent(false);
-		private System.Threading.AutoResetEvent m_stop_event = new System.Threading.AutoResetEvent(false);
+		private System.Threading.ManualResetEvent m_stop_event = new System.Threading.ManualResetEvent(false);
 		private bool		m_stop_serial = true;
 		private object		m_lock = new Object();
 		
@@ -70,7 +70,13 @@ namespace SerialNET {
 				Enabled = false;
 			}
 			
+			if (disposing) {
+				m_started_event.Close ();
+				m_ended_event.Close ();
+				m_stop_event.Close ();
+			}
 			m_disposed = true;
+			base.Dispose (disposing);
 		}
 		
 		/// <summary>
@@ -419,6 +425,7 @@ namespace SerialNET {
 					m_countdown = m_timeout;
 					m_buf_string = null;
 					m_stop_serial = false;
+					m_stop_event.Reset ();
 
 					// Start partner thread m_serial_func
 					m_serial_thread = new System.Threading.Thread (new System.Threading.ThreadStart (m_serial_func));
@@ -436,6 +443,9 @@ namespace SerialNET {
 					Monitor.Enter (m_lock);
 					m_stop_serial = true;
 					Monitor.Exit (m_lock);
+					// Ends the reader's wait for an event handler, which may be running on this thread
+					// or waiting for it.
+					m_stop_event.Set ();
 					// Wait a while, just in case
 					Thread.Sleep (0);
 					// Wait until def. ended
@@ -564,7 +574,9 @@ namespace SerialNET {
 		public void Purge () {
 			m_check_disposed ();
 			m_check_port_enabled (true);
+			Monitor.Enter (m_lock);
 			m_buf_string = null;
+			Monitor.Exit (m_lock);
 			Win32.PurgeComm (m_handle, Win32.PURGE_TXCLEAR | Win32.PURGE_RXCLEAR);
 		}
 		
@@ -763,10 +775,10 @@ namespace SerialNET {
 						CallbackWrapper wrap = new CallbackWrapper (this);
 						wrap.DoOnCTS = true;
 						wrap.State = this.CTS;
-						// Invoke blocks until the handler returns on the UI thread. While it
-						// blocks, no reading happens. A UI thread that is waiting on this thread
-						// would deadlock here.
-						this.Invoke (new EventHandler (wrap.ChangeToMainThread));
+						// This waits until the handler returns on the UI thread. While it waits,
+						// no reading happens. Closing the port ends the wait, as the UI thread
+						// may be the one closing it.
+						WaitHandle.WaitAny (new WaitHandle[] {this.BeginInvoke (new EventHandler (wrap.ChangeToMainThread)).AsyncWaitHandle, m_stop_event});
 
 						Thread.Sleep (0);
 						// When we return here, callback event is done
@@ -786,7 +798,7 @@ namespace SerialNET {
 						CallbackWrapper wrap = new CallbackWrapper (this);
 						wrap.DoOnDSR = true;
 						wrap.State = this.DSR;
-						this.Invoke (new EventHandler (wrap.ChangeToMainThread));
+						WaitHandle.WaitAny (new WaitHandle[] {this.BeginInvoke (new EventHandler (wrap.ChangeToMainThread)).AsyncWaitHandle, m_stop_event});
 
 						Thread.Sleep (0);
 						// When we return here, callback event is done
@@ -806,7 +818,7 @@ namespace SerialNET {
 						CallbackWrapper wrap = new CallbackWrapper (this);
 						wrap.DoOnRI = true;
 						wrap.State = this.RI;
-						this.Invoke (new EventHandler (wrap.ChangeToMainThread));
+						WaitHandle.WaitAny (new WaitHandle[] {this.BeginInvoke (new EventHandler (wrap.ChangeToMainThread)).AsyncWaitHandle, m_stop_event});
 
 						Thread.Sleep (0);
 						// When we return here, callback event is done
@@ -826,7 +838,7 @@ namespace SerialNET {
 						CallbackWrapper wrap = new CallbackWrapper (this);
 						wrap.DoOnDCD = true;
 						wrap.State = this.DCD;
-						this.Invoke (new EventHandler (wrap.ChangeToMainThread));
+						WaitHandle.WaitAny (new WaitHandle[] {this.BeginInvoke (new EventHandler (wrap.ChangeToMainThread)).AsyncWaitHandle, m_stop_event});
 
 						Thread.Sleep (0);
 						// When we return here, callback event is done
@@ -870,7 +882,7 @@ namespace SerialNET {
 								CallbackWrapper wrap = new CallbackWrapper (this);
 								wrap.DoOnForceClose = true;
 								wrap.ErrorCode = ret_err;
-								this.Invoke (new EventHandler (wrap.ChangeToMainThread));
+								WaitHandle.WaitAny (new WaitHandle[] {this.BeginInvoke (new EventHandler (wrap.ChangeToMainThread)).AsyncWaitHandle, m_stop_event});
 								Thread.Sleep (0);
 							}
 						}
@@ -925,7 +937,7 @@ namespace SerialNET {
 										CallbackWrapper wrap = new CallbackWrapper (this);
 										wrap.DoOnRead = true;
 										wrap.Data = read_ret;
-										this.Invoke (new EventHandler (wrap.ChangeToMainThread));
+										WaitHandle.WaitAny (new WaitHandle[] {this.BeginInvoke (new EventHandler (wrap.ChangeToMainThread)).AsyncWaitHandle, m_stop_event});
 
 										Thread.Sleep (0);
 										// When we return here, callback event is done
@@ -1022,9 +1034,9 @@ namespace SerialNET {
 			
 			// Check for actual data parsing
 			buf_len = m_buf_string.Length;
-			// Size mode applies only when there is no end trigger. If the buffer is shorter than
-			// BufferSize, it stays buffered.
-			if (m_end_trigger == null) {
+			// Size mode applies only when there is no end trigger, and once a start trigger is found.
+			// If the buffer is shorter than BufferSize, it stays buffered.
+			if (m_end_trigger == null && (m_start_trigger == null || m_start_found)) {
 				if (buf_len >= 1) {
 					// We only have a buffer size trigger
 					if (m_buffer_size == 0) {
@@ -1076,7 +1088,7 @@ namespace SerialNET {
 					wrap = new CallbackWrapper (this);
 					wrap.DoOnRead = true;
 					wrap.Data = null;
-					this.Invoke (new EventHandler (wrap.ChangeToMainThread));
+					WaitHandle.WaitAny (new WaitHandle[] {this.BeginInvoke (new EventHandler (wrap.ChangeToMainThread)).AsyncWaitHandle, m_stop_event});
 					//Do event and return when it's done
 				}
 			}

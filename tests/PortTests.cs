@@ -116,6 +116,11 @@ namespace SerialNET.Tests {
 			Assert.Equal ("STARTER1\r\n", port.Read ("STARTER", "\r\n", 1000));
 			Assert.Equal ("STARTER2\r\n", port.Read ("STARTER", "\r\n", 1000));
 			Assert.Null (port.Read ("STARTER", "\r\n", 200));
+			// Without an end trigger nothing is returned before the start trigger arrives.
+			port.Write ("noise");
+			Assert.Null (port.Read ("AB", "", 400));
+			port.Write ("ABcd");
+			Assert.Equal ("ABcd", port.Read ("AB", "", 1000));
 
 			port.OnRead += data => { };
 			Assert.Equal ("OnRead and Read cannot be used at the same time!",
@@ -208,18 +213,27 @@ namespace SerialNET.Tests {
 				port = new Port ();
 				form.Controls.Add (port);
 				port.EndTrigger = "\r\n";
-				port.OnRead += data => read_thread = Thread.CurrentThread.ManagedThreadId;
+				port.OnRead += data => {
+					read_thread = Thread.CurrentThread.ManagedThreadId;
+					// Closing from a handler while the reader waits for it.
+					if (data == "bye\r\n") {
+						port.Enabled = false;
+					}
+				};
 				port.OnCTS += state => cts_thread = Thread.CurrentThread.ManagedThreadId;
 				port.Enabled = true;
 			};
 			Thread ui = new Thread (() => Application.Run (form));
 			ui.SetApartmentState (ApartmentState.STA);
+			ui.IsBackground = true;
 			ui.Start ();
 
 			Assert.True (WaitFor (() => port != null && port.Enabled));
 			port.Write ("x\r\n");
 			port.RTS = true;
 			Assert.True (WaitFor (() => read_thread != 0 && cts_thread != 0));
+			port.Write ("bye\r\n");
+			Assert.True (WaitFor (() => !port.Enabled));
 			form.Invoke (new MethodInvoker (form.Close));
 			ui.Join ();
 			Assert.Equal (form_thread, read_thread);
