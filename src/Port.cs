@@ -18,12 +18,12 @@ namespace SerialNET {
 		private const int TICKS = 200;
 		private const int FILE_ATTRIBUTE_NORMAL = 128;
 		private bool		m_disposed = false;
-		private OnRead		e = null;
-		private OnDSR		f = null;
-		private OnCTS		g = null;
-		private OnRI		h = null;
-		private OnDCD		i = null;
-		private OnForceClose j = null;
+		private OnRead		m_on_read = null;
+		private OnDSR		m_on_dsr = null;
+		private OnCTS		m_on_cts = null;
+		private OnRI		m_on_ri = null;
+		private OnDCD		m_on_dcd = null;
+		private OnForceClose m_on_force_close = null;
 		
 		// Some comm properties that are changed outside the main thread, therefore not protected by a lock
 		private int			m_baud_rate = 9600;
@@ -91,44 +91,44 @@ namespace SerialNET {
 		
 		public event OnRead OnRead {
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-			add {e += value;}
+			add {m_on_read += value;}
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-			remove {e -= value;}
+			remove {m_on_read -= value;}
 		}
 		
 		public event OnDSR OnDSR {
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-			add {f += value;}
+			add {m_on_dsr += value;}
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-			remove {f -= value;}
+			remove {m_on_dsr -= value;}
 		}
 		
 		public event OnCTS OnCTS {
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-			add {g += value;}
+			add {m_on_cts += value;}
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-			remove {g -= value;}
+			remove {m_on_cts -= value;}
 		}
 		
 		public event OnRI OnRI {
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-			add {h += value;}
+			add {m_on_ri += value;}
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-			remove {h -= value;}
+			remove {m_on_ri -= value;}
 		}
 		
 		public event OnDCD OnDCD {
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-			add {i += value;}
+			add {m_on_dcd += value;}
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-			remove {i -= value;}
+			remove {m_on_dcd -= value;}
 		}
 		
 		public event OnForceClose OnForceClose {
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-			add {j += value;}
+			add {m_on_force_close += value;}
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-			remove {j -= value;}
+			remove {m_on_force_close -= value;}
 		}
 		
 		/// <summary>
@@ -585,7 +585,7 @@ namespace SerialNET {
 			m_check_port_enabled (true);
 			
 			// Check attributes
-			if (e != null) {
+			if (m_on_read != null) {
 				// Read and OnRead both consume the same buffer, so only one may be used.
 				throw new Exception ("OnRead and Read cannot be used at the same time!");
 			}
@@ -608,7 +608,7 @@ namespace SerialNET {
 				throw new Exception ("BufferSize must be a value between 0 and 1024");
 			}
 			
-			if (e != null) {
+			if (m_on_read != null) {
 				throw new Exception ("OnRead and Read cannot be used at the same time!");
 			}
 			
@@ -738,37 +738,37 @@ namespace SerialNET {
 				
 				// The four lines are all sampled before any event is raised, so several lines that
 				// change in one tick are reported in the same pass.
-				bool local_cts = this.CTS;
-				if (local_cts != m_old_cts) {
+				bool line_state = this.CTS;
+				if (line_state != m_old_cts) {
 					control_lines |= Win32.EV_CTS;
-					m_old_cts = local_cts;
+					m_old_cts = line_state;
 				}
 				
-				local_cts = this.DSR;
-				if (local_cts != m_old_dsr) {
+				line_state = this.DSR;
+				if (line_state != m_old_dsr) {
 					control_lines |= Win32.EV_DSR;
-					m_old_dsr = local_cts;
+					m_old_dsr = line_state;
 				}
 				
-				local_cts = this.DCD;
-				if (local_cts != m_old_dcd) {
+				line_state = this.DCD;
+				if (line_state != m_old_dcd) {
 					control_lines |= Win32.EV_RLSD;
-					m_old_dcd = local_cts;
+					m_old_dcd = line_state;
 				}
 				
-				local_cts = this.RI;
-				if (local_cts != m_old_ri) {
+				line_state = this.RI;
+				if (line_state != m_old_ri) {
 					control_lines |= Win32.EV_RING;
-					m_old_ri = local_cts;
+					m_old_ri = line_state;
 				}
 				
 				//Do OnCTS in messasgqueue
-				if ((control_lines & Win32.EV_CTS) != 0 && g != null) {
+				if ((control_lines & Win32.EV_CTS) != 0 && m_on_cts != null) {
 					if (m_multi_threading) {
 						// Multiple threading. Do event from this thread without changing
 						// to main thread. WARNING! A serious multi threading application
 						// may lead to unexpected results!
-						g (this.CTS);
+						m_on_cts (this.CTS);
 					}
 					else {
 						// Change thread and prepare to do actual event from main thread
@@ -786,12 +786,12 @@ namespace SerialNET {
 				}
 				
 				//Do OnDSR in messasgqueue
-				if ((control_lines & Win32.EV_DSR) != 0 && f != null) {
+				if ((control_lines & Win32.EV_DSR) != 0 && m_on_dsr != null) {
 					if (m_multi_threading) {
 						// Multiple threading. Do event from this thread without changing
 						// to main thread. WARNING! A serious multi threading application
 						// may lead to unexpected results!
-						f (this.DSR);
+						m_on_dsr (this.DSR);
 					}
 					else {
 						// Change thread and prepare to do actual event from main thread
@@ -806,12 +806,12 @@ namespace SerialNET {
 				}
 				
 				//Do OnRI in messasgqueue
-				if ((control_lines & Win32.EV_RING) != 0 && h != null) {
+				if ((control_lines & Win32.EV_RING) != 0 && m_on_ri != null) {
 					if (m_multi_threading) {
 						// Multiple threading. Do event from this thread without changing
 						// to main thread. WARNING! A serious multi threading application
 						// may lead to unexpected results!
-						h (this.RI);
+						m_on_ri (this.RI);
 					}
 					else {
 						// Change thread and prepare to do actual event from main thread
@@ -826,12 +826,12 @@ namespace SerialNET {
 				}
 				
 				//Do OnDCD in messasgqueue
-				if ((control_lines & Win32.EV_RLSD) != 0 && i != null) {
+				if ((control_lines & Win32.EV_RLSD) != 0 && m_on_dcd != null) {
 					if (m_multi_threading) {
 						// Multiple threading. Do event from this thread without changing
 						// to main thread. WARNING! A serious multi threading application
 						// may lead to unexpected results!
-						i (this.DCD);
+						m_on_dcd (this.DCD);
 					}
 					else {
 						// Change thread and prepare to do actual event from main thread
@@ -869,12 +869,12 @@ namespace SerialNET {
 
 						// After a read error, the handle is closed and the thread ends whether or
 						// not OnForceClose is attached.
-						if (j != null) { // Is OnForceClose used? Call it
+						if (m_on_force_close != null) { // Is OnForceClose used? Call it
 							if (m_multi_threading) {
 								// Multiple threading. Do event from this thread without changing
 								// to main thread. WARNING! A serious multi threading application
 								// may lead to unexpected results!
-								j (ret_err);
+								m_on_force_close (ret_err);
 								return;
 							}
 							else {
@@ -912,7 +912,7 @@ namespace SerialNET {
 						Monitor.Exit (m_lock);
 				
 						//Do OnRead in messasgqueue
-						if (e != null) {
+						if (m_on_read != null) {
 							// One chunk can complete several messages, so parsing repeats until it
 							// yields nothing.
 							do {
@@ -930,7 +930,7 @@ namespace SerialNET {
 										// Multiple threading. Do event from this thread without changing
 										// to main thread. WARNING! A serious multi threading application
 										// may lead to unexpected results!
-										e (read_ret);
+										m_on_read (read_ret);
 									}
 									else {
 										// Change thread and prepare to do actual event from main thread
@@ -955,22 +955,22 @@ namespace SerialNET {
 		// Called by ChangeThreadWrapper and executed by main thread
 		internal void DoEvent (CallbackWrapper callback) {
 			if (callback.DoOnRead) {
-				e (callback.Data);
+				m_on_read (callback.Data);
 			}
 			else if (callback.DoOnCTS) {
-				g (callback.State);
+				m_on_cts (callback.State);
 			}
 			else if (callback.DoOnDCD) {
-				i (callback.State);
+				m_on_dcd (callback.State);
 			}
 			else if (callback.DoOnDSR) {
-				f (callback.State);
+				m_on_dsr (callback.State);
 			}
 			else if (callback.DoOnRI) {
-				h (callback.State);
+				m_on_ri (callback.State);
 			}
 			else if (callback.DoOnForceClose) {
-				j (callback.ErrorCode);
+				m_on_force_close (callback.ErrorCode);
 			}
 			else {
 				// Just for robustness. If no member of callback is available,
@@ -1062,7 +1062,7 @@ namespace SerialNET {
 		/// </summary>
 		private void m_check_timeout () {
 			// Check if timeout
-			if (e == null) {	// No event, just a write
+			if (m_on_read == null) {	// No event, just a write
 				return;
 			}
 			
@@ -1080,7 +1080,7 @@ namespace SerialNET {
 			
 			if (local_countdown <= 0) {
 				if (m_multi_threading) {
-					e (null);
+					m_on_read (null);
 				}
 				else {
 					// Change thread and prepare to do actual event from main thread
