@@ -149,7 +149,7 @@ namespace SerialNET {
 					
 					Win32.GetCommModemStatus (m_handle, ref returned_value);
 					
-					if ((returned_value & (int) SerialNET.Win32.MS_DSR_ON) == 0) {
+					if ((returned_value & Win32.MS_DSR_ON) == 0) {
 						return false;
 					}
 					else {
@@ -173,7 +173,7 @@ namespace SerialNET {
 					
 					Win32.GetCommModemStatus (m_handle, ref returned_value);
 					
-					if ((returned_value & (int) SerialNET.Win32.MS_CTS_ON) == 0) {
+					if ((returned_value & Win32.MS_CTS_ON) == 0) {
 						return false;
 					}
 					else {
@@ -197,7 +197,7 @@ namespace SerialNET {
 					
 					Win32.GetCommModemStatus (m_handle, ref returned_value);
 					
-					if ((returned_value & (int) SerialNET.Win32.MS_RING_ON) == 0) {
+					if ((returned_value & Win32.MS_RING_ON) == 0) {
 						return false;
 					}
 					else {
@@ -221,7 +221,7 @@ namespace SerialNET {
 					
 					Win32.GetCommModemStatus (m_handle, ref returned_value);
 					
-					if ((returned_value & (int) SerialNET.Win32.MS_RLSD_ON) == 0) {
+					if ((returned_value & Win32.MS_RLSD_ON) == 0) {
 						return false;
 					}
 					else {
@@ -385,7 +385,7 @@ namespace SerialNET {
 						port = "COM" + m_com_port.ToString () + ":";
 					}
 					
-					this.m_handle = Win32.CreateFile (port, Win32.GENERIC_READ | Win32.GENERIC_WRITE, 0, (IntPtr) 0, 
+					this.m_handle = Win32.CreateFile (port, Win32.GENERIC_READ | Win32.GENERIC_WRITE, 0, IntPtr.Zero, 
 						Win32.OPEN_EXISTING, FILE_ATTRIBUTE_NORMAL, IntPtr.Zero);
 						
 					if (m_handle == Win32.INVALID_HANDLE_VALUE) {
@@ -952,7 +952,7 @@ namespace SerialNET {
 			}
 		}
 		
-		// Called by ChangeThreadWrapper and executed by main thread
+		// Called by CallbackWrapper.ChangeToMainThread and executed by main thread
 		internal void DoEvent (CallbackWrapper callback) {
 			if (callback.DoOnRead) {
 				m_on_read (callback.Data);
@@ -1085,7 +1085,6 @@ namespace SerialNET {
 				else {
 					// Change thread and prepare to do actual event from main thread
 					CallbackWrapper wrap = new CallbackWrapper (this);
-					wrap = new CallbackWrapper (this);
 					wrap.DoOnRead = true;
 					wrap.Data = null;
 					WaitHandle.WaitAny (new WaitHandle[] {this.BeginInvoke (new EventHandler (wrap.ChangeToMainThread)).AsyncWaitHandle, m_stop_event});
