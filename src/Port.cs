@@ -775,10 +775,7 @@ namespace SerialNET {
 						CallbackWrapper wrap = new CallbackWrapper (this);
 						wrap.DoOnCTS = true;
 						wrap.State = this.CTS;
-						// This waits until the handler returns on the UI thread. While it waits,
-						// no reading happens. Closing the port ends the wait, as the UI thread
-						// may be the one closing it.
-						WaitHandle.WaitAny (new WaitHandle[] {this.BeginInvoke (new EventHandler (wrap.ChangeToMainThread)).AsyncWaitHandle, m_stop_event});
+						m_do_in_main_thread (wrap);
 
 						Thread.Sleep (0);
 						// When we return here, callback event is done
@@ -798,7 +795,7 @@ namespace SerialNET {
 						CallbackWrapper wrap = new CallbackWrapper (this);
 						wrap.DoOnDSR = true;
 						wrap.State = this.DSR;
-						WaitHandle.WaitAny (new WaitHandle[] {this.BeginInvoke (new EventHandler (wrap.ChangeToMainThread)).AsyncWaitHandle, m_stop_event});
+						m_do_in_main_thread (wrap);
 
 						Thread.Sleep (0);
 						// When we return here, callback event is done
@@ -818,7 +815,7 @@ namespace SerialNET {
 						CallbackWrapper wrap = new CallbackWrapper (this);
 						wrap.DoOnRI = true;
 						wrap.State = this.RI;
-						WaitHandle.WaitAny (new WaitHandle[] {this.BeginInvoke (new EventHandler (wrap.ChangeToMainThread)).AsyncWaitHandle, m_stop_event});
+						m_do_in_main_thread (wrap);
 
 						Thread.Sleep (0);
 						// When we return here, callback event is done
@@ -838,7 +835,7 @@ namespace SerialNET {
 						CallbackWrapper wrap = new CallbackWrapper (this);
 						wrap.DoOnDCD = true;
 						wrap.State = this.DCD;
-						WaitHandle.WaitAny (new WaitHandle[] {this.BeginInvoke (new EventHandler (wrap.ChangeToMainThread)).AsyncWaitHandle, m_stop_event});
+						m_do_in_main_thread (wrap);
 
 						Thread.Sleep (0);
 						// When we return here, callback event is done
@@ -882,7 +879,7 @@ namespace SerialNET {
 								CallbackWrapper wrap = new CallbackWrapper (this);
 								wrap.DoOnForceClose = true;
 								wrap.ErrorCode = ret_err;
-								WaitHandle.WaitAny (new WaitHandle[] {this.BeginInvoke (new EventHandler (wrap.ChangeToMainThread)).AsyncWaitHandle, m_stop_event});
+								m_do_in_main_thread (wrap);
 								Thread.Sleep (0);
 							}
 						}
@@ -937,7 +934,7 @@ namespace SerialNET {
 										CallbackWrapper wrap = new CallbackWrapper (this);
 										wrap.DoOnRead = true;
 										wrap.Data = read_ret;
-										WaitHandle.WaitAny (new WaitHandle[] {this.BeginInvoke (new EventHandler (wrap.ChangeToMainThread)).AsyncWaitHandle, m_stop_event});
+										m_do_in_main_thread (wrap);
 
 										Thread.Sleep (0);
 										// When we return here, callback event is done
@@ -950,6 +947,14 @@ namespace SerialNET {
 				// The countdown advances only when a read finds no more data.
 				m_check_timeout ();
 			}
+		}
+		
+		/// <summary>
+		/// Waits until the handler returns on the UI thread. While it waits, no reading happens.
+		/// Closing the port ends the wait, as the UI thread may be the one closing it.
+		/// </summary>
+		private void m_do_in_main_thread (CallbackWrapper wrap) {
+			WaitHandle.WaitAny (new WaitHandle[] {this.BeginInvoke (new EventHandler (wrap.ChangeToMainThread)).AsyncWaitHandle, m_stop_event});
 		}
 		
 		// Called by CallbackWrapper.ChangeToMainThread and executed by main thread
@@ -1087,7 +1092,7 @@ namespace SerialNET {
 					CallbackWrapper wrap = new CallbackWrapper (this);
 					wrap.DoOnRead = true;
 					wrap.Data = null;
-					WaitHandle.WaitAny (new WaitHandle[] {this.BeginInvoke (new EventHandler (wrap.ChangeToMainThread)).AsyncWaitHandle, m_stop_event});
+					m_do_in_main_thread (wrap);
 					//Do event and return when it's done
 				}
 			}
